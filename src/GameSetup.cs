@@ -135,7 +135,7 @@ namespace RallaVel
         /// Adds a mod's factor to a rule, multiplied over the others. One that throws while asked is
         /// logged once and removed from the list.
         /// </summary>
-        internal static void AddFactor(Rule rule, Func<SelectableLevel, float> factor)
+        public static void AddFactor(Rule rule, Func<SelectableLevel, float> factor)
         {
             ExtraFactors[(int)rule].Add(factor);
         }
