@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using BepInEx;
 using LethalLevelLoader;
 using TMPro;
@@ -77,7 +78,9 @@ namespace RallaVel.Example
             _hazards[1].hazardType.spawnFacingAwayFromWall = true;
         }
 
-        // As LethalLevelLoader would list them; one moon runs its clock 1.5 times as fast.
+        // As LethalLevelLoader would list them; one moon runs its clock 1.5 times as fast. Not inlined,
+        // so that its assembly is loaded only when the game has it.
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static void AddMoons()
         {
             PatchedContent.ExtendedLevels.Add(new ExtendedLevel { NumberlessPlanetName = "Example", SelectableLevel = new SelectableLevel() });

@@ -30,9 +30,10 @@ namespace Unity.Netcode
 
     public class NetworkObject : MonoBehaviour
     {
-        public bool IsSpawned { get; private set; }
-
-        public void Spawn(bool destroyWithScene = false) => IsSpawned = true;
+        // There are no clients to show it to.
+        public void Spawn(bool destroyWithScene = false)
+        {
+        }
     }
 
     public class NetworkManager : MonoBehaviour

@@ -174,11 +174,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
-        public override string name
-        {
-            get => gameObject.name;
-            set => gameObject.name = value;
-        }
+        public override string name => gameObject.name;
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -281,14 +277,10 @@ namespace UnityEngine
     {
         public RectOffset(int left, int right, int top, int bottom)
         {
-            this.left = left;
-            this.right = right;
-            this.top = top;
-            this.bottom = bottom;
+            horizontal = left + right;
         }
 
-        public int left, right, top, bottom;
-        public int horizontal => left + right;
+        public int horizontal { get; }
     }
 
     public enum TextAnchor
@@ -341,8 +333,6 @@ namespace UnityEngine
             Vector3 d = a - b;
             return (float)Math.Sqrt(d.x * d.x + d.y * d.y + d.z * d.z);
         }
-
-        public override string ToString() => $"({x:0.#}, {y:0.#}, {z:0.#})";
     }
 
     public struct Quaternion

@@ -76,7 +76,6 @@ namespace UnityEngine.UI
     {
         public enum FitMode
         {
-            Unconstrained,
             PreferredSize,
         }
 
@@ -138,7 +137,6 @@ namespace TMPro
 
     public enum TextAlignmentOptions
     {
-        Left,
         Center,
     }
 
