@@ -102,26 +102,25 @@ namespace RallaVel.Example
         {
             string[] words = action.Split(' ');
             string rest = string.Join(" ", words.Skip(1));
+            // For step and type: the rule's label, then the button or the value.
+            string rule = string.Join(" ", words.Skip(1).SkipLast(1)), last = words[words.Length - 1];
             switch (words[0])
             {
                 case "file":
                     _files[int.Parse(words[1]) - 1].SetFileToThis();
                     break;
                 case "click":
-                    Button(Label(rest).transform).onClick.Invoke();
+                    Label(rest).GetComponentInParent<Button>().onClick.Invoke();
                     break;
                 case "step":
-                    string sign = words[words.Length - 1];
-                    Label(string.Join(" ", words.Skip(1).Take(words.Length - 2))).transform.parent.GetComponentsInChildren<Button>()
-                        .First(button => button.GetComponentInChildren<TextMeshProUGUI>().text == sign).onClick.Invoke();
+                    Label(rule).transform.parent.GetComponentsInChildren<Button>()
+                        .First(button => button.GetComponentInChildren<TextMeshProUGUI>().text == last).onClick.Invoke();
                     break;
                 case "type":
-                    string value = words[words.Length - 1];
-                    TMP_InputField field = Label(string.Join(" ", words.Skip(1).Take(words.Length - 2))).transform.parent
-                        .gameObject.GetComponentInChildren<TMP_InputField>();
+                    TMP_InputField field = Label(rule).transform.parent.GetComponentInChildren<TMP_InputField>();
                     field.onSelect.Invoke(field.text);
-                    field.text = value;
-                    field.onEndEdit.Invoke(value);
+                    field.text = last;
+                    field.onEndEdit.Invoke(last);
                     break;
                 case "point":
                     Leave();
@@ -132,7 +131,7 @@ namespace RallaVel.Example
                     Leave();
                     break;
                 case "show":
-                    Show();
+                    Print(Screen.transform, new List<string>(), true);
                     break;
                 case "hostscreen":
                     _menu.ClickHostButton();
@@ -160,8 +159,6 @@ namespace RallaVel.Example
         private TextMeshProUGUI Label(string text)
             => Screen.GetComponentsInChildren<TextMeshProUGUI>().First(label => label.text == text);
 
-        private static Button Button(Transform at) => at.GetComponentInParent<Button>();
-
         private void Leave()
         {
             Fire(EventTriggerType.PointerExit);
@@ -170,19 +167,17 @@ namespace RallaVel.Example
 
         private void Fire(EventTriggerType type)
         {
-            foreach (EventTrigger.Entry entry in _pointed?.triggers.Where(entry => entry.eventID == type) ?? Enumerable.Empty<EventTrigger.Entry>())
+            if (_pointed == null)
+            {
+                return;
+            }
+            foreach (EventTrigger.Entry entry in _pointed.triggers.Where(entry => entry.eventID == type))
             {
                 entry.callback.Invoke(new BaseEventData());
             }
         }
 
         // Every visible text in order: a vertical stack's children each on a line, a row's on one.
-        private void Show()
-        {
-            var line = new List<string>();
-            Print(Screen.transform, line, true);
-        }
-
         private static void Print(Transform at, List<string> line, bool stacked)
         {
             if (!at.gameObject.activeSelf)
