@@ -30,17 +30,10 @@ namespace UnityEngine
             return copy;
         }
 
-        public static void Destroy(Object target)
+        public static void Destroy(GameObject target)
         {
-            if (target is GameObject gameObject)
-            {
-                gameObject.transform.SetParent(null);
-                gameObject.DestroyTree();
-            }
-            else if (target is Component component)
-            {
-                component.gameObject.components.Remove(component);
-            }
+            target.transform.SetParent(null);
+            target.DestroyTree();
         }
     }
 
