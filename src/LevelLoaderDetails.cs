@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using LethalLevelLoader;
+using UnityEngine;
 
 namespace RallaVel
 {
@@ -38,8 +39,8 @@ namespace RallaVel
             var lines = new List<string>();
             foreach (ExtendedLevel moon in PatchedContent.ExtendedLevels)
             {
-                float speed = moon.SelectableLevel != null ? moon.SelectableLevel.DaySpeedMultiplier : 1f;
-                if (speed <= 0f || Math.Abs(speed - 1f) < 0.001f)
+                float speed = moon.SelectableLevel.DaySpeedMultiplier;
+                if (Mathf.Approximately(speed, 1f))
                 {
                     continue;
                 }
