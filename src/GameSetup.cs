@@ -47,10 +47,10 @@ namespace RallaVel
         internal const int MaxGrowth = 1000;
 
         // The upper limit of days per quota.
-        internal const int MinDayLength = -75;
         internal const int MaxDays = 30;
 
         // The limits of the day length change, in percent.
+        internal const int MinDayLength = -75;
         internal const int MaxDayLength = 400;
 
         // Caps on the percentages, so a mistake does not spawn a field of scrap or enemies.

@@ -402,14 +402,14 @@ namespace RallaVel
                 v => $"${v}",
                 details: NewSaveOnly,
                 meaning: v => Times(v, 130) + " the game's own first quota.");
-            // normal: 100 makes the meter appear with its mark at 100%; 150 reads "1.5x as
-            // steeply".
+            // normal: 100 makes the meter appear with its mark at 100%; 150 reads "1.5x the
+            // game's own climb".
             AddRule(quota, "Quota growth",
                 "How much the quota climbs after each deadline you make. 100% is the game's own climb; 0% keeps every quota the same.",
                 setup => setup.GrowthPercent, 5, 0, 1000, Percent,
                 details: FromNextQuota,
                 meaning: v => v == 0 ? "Every quota asks the same as the first."
-                                     : "Each deadline raises it " + Times(v, 100) + " as steeply as the game does.",
+                                     : "Each deadline raises it by " + Times(v, 100) + " the game's own climb.",
                 normal: 100);
             // 1 to 30 days. With no normal given, normal is 0, so ShowMeter gets -1 and hides the
             // meter.
@@ -465,13 +465,13 @@ namespace RallaVel
                 setup => setup.EnemyPercent, 25, 0, 10000, Percent,
                 details: Effective(Rule.Enemies, setup => setup.EnemyPercent),
                 meaning: v => v == 0 ? "No enemies at all."
-                                     : $"{Times(v, 100)} as many at once, up to 400 enemy power a side (most moons hold under 20).",
+                                     : $"{Times(v, 100)} the game's enemies at once, up to 400 enemy power a side (most moons hold under 20).",
                 normal: 100);
             AddRule(moon, "Enemy spawn rate",
                 "How many come out each hour, so attacks start sooner. Enemies still caps how many a moon holds.",
                 setup => setup.SpawnRatePercent, 25, 0, 10000, Percent,
                 details: Effective(Rule.SpawnRate, setup => setup.SpawnRatePercent),
-                meaning: v => v == 0 ? "Nothing comes out after landing." : Times(v, 100) + " as many come out each hour.",
+                meaning: v => v == 0 ? "Nothing comes out after landing." : Times(v, 100) + " the game's spawns each hour.",
                 normal: 100);
             AddRule(moon, "Mines",
                 "How many landmines each interior gets.",
@@ -494,7 +494,7 @@ namespace RallaVel
 
             // Other mods' curated rules, split between the two columns by how many rows
             // each has, so one column never runs on while the other stops.
-            AddOtherModsRules(quota, 5, moon, 8);
+            AddOtherModsRules(quota, 6, moon, 10);
 
             // Children stack in this order: title, value, meter, change line, description,
             // meaning, details.

@@ -25,6 +25,11 @@ namespace RallaVel
         static void KeepHour(RoundManager __instance, out int __state)
         {
             __state = __instance.currentHour;
+            // A day's first round starts without the part of an hour that the day before left.
+            if (__state == 0)
+            {
+                _carry = 0f;
+            }
         }
 
         // The game has moved the next round on by its hours; on the host, that many shortened by Stretch.
@@ -37,7 +42,8 @@ namespace RallaVel
             }
 
             float hours = (__instance.currentHour - __state) / Stretch + _carry;
-            int whole = Mathf.Max(1, Mathf.FloorToInt(hours));
+            // Sums such as 5/3 + 1/3 fall a hair short of the whole hour that they make.
+            int whole = Mathf.Max(1, Mathf.FloorToInt(hours + 0.001f));
             _carry = Mathf.Max(0f, hours - whole);
             __instance.currentHour = __state + whole;
         }

@@ -242,6 +242,11 @@ namespace RallaVel.Tests
             Assert.Contains("inside rounds at hours 0, 1, 2, 3, 4, 5, 6 of 7", longer);
             Assert.Contains("7 outside", normal);
             Assert.Contains("7 outside", longer);
+
+            // At +20% the rounds come 5/3 hours apart, whole hours kept on each day alike.
+            Game.Hosting(1, "EASY");
+            Assert.Contains("inside rounds at hours 0, 1, 3, 5, 6 of 7", Game.Run("land"));
+            Assert.Contains("inside rounds at hours 0, 1, 3, 5, 6 of 7", Game.Run("land"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using UnityEngine;
 using Xunit;
 
 namespace RallaVel.Tests
@@ -33,6 +34,43 @@ namespace RallaVel.Tests
             Assert.Contains("Locked: this save has started", locked);
             Game.Started(2, false);
             Game.Run("step Loot bonus -", "leave");
+        }
+
+        [Fact]
+        public void EachModsGroupGoesToTheColumnWithFewerRowsHeadingsCounted()
+        {
+            // After the example mod's group, groups of 2, 1 and 1 rows: the last comes when both columns
+            // hold 12 rows with their headings, so it goes left, above CREW SIZE.
+            var added = new[] { "B MOD", "B MOD", "C MOD", "D MOD" }.Select((heading, i) => new RulesApi.ExtraRule
+            {
+                Heading = heading, Label = $"Added {i}", Entry = slot => GameSetup.ForSlot(slot).Credits, Format = value => $"{value}",
+            }).ToList();
+            RulesApi.ExtraRules.AddRange(added);
+            try
+            {
+                string shown = Rebuilt("hostscreen", "file 2", "show");
+                Assert.True(shown.IndexOf("D MOD") < shown.IndexOf("CREW SIZE") && shown.IndexOf("CREW SIZE") < shown.IndexOf("C MOD"));
+            }
+            finally
+            {
+                RulesApi.ExtraRules.RemoveAll(added.Contains);
+                Rebuilt();
+            }
+        }
+
+        // The panel built anew, as when the menu starts again, with the rules that the mods have now.
+        private static string Rebuilt(params string[] actions)
+        {
+            Transform screen = Game.Host.Screen.transform;
+            for (int i = screen.childCount - 1; i >= 0; i--)
+            {
+                if (screen.GetChild(i).name.StartsWith("RallaVel"))
+                {
+                    UnityEngine.Object.Destroy(screen.GetChild(i).gameObject);
+                }
+            }
+            UnityEngine.Object.FindObjectsOfType<MenuManager>()[0].Start();
+            return Game.Run(actions);
         }
 
         [Fact]

@@ -138,6 +138,8 @@ namespace RallaVel.Tests
             Assert.Contains("half the game's own first quota.", Game.Run("type Starting quota 65", "show"));
             Assert.Contains("77% of the game's own first quota.", Game.Run("type Starting quota 100", "show"));
             Assert.Contains("the same as the game's own first quota.", Game.Run("type Starting quota 130", "show"));
+            Assert.Contains("Each deadline raises it by the same as the game's own climb.", Game.Run("point Quota growth", "show"));
+            Assert.Contains("75% of the game's enemies at once", Game.Run("type Enemies 75", "show"));
 
             string crew = Game.Run("type Scaled for 6", "show");
             Assert.Contains("Scrap value unchanged\nScrap amount +20%\nEnemies and traps +10%", crew);
