@@ -176,6 +176,8 @@ namespace RallaVel
             // Without a window or a slot there is nothing to edit, so this falls back to Close,
             // which also hides the bar when there is no slot.
             if (_window == null || Current == null) { Close(); return; }
+            // The last change may be another file's.
+            _changedRule = null;
             _window.SetActive(true);
             // Moves the window after every other child of the host screen, so it draws over them
             // and catches the pointer first.
@@ -350,10 +352,10 @@ namespace RallaVel
             {
                 // Each click handler and hover handler captures its own choice.
                 Difficulty choice = preset;
-                // A click calls Choose on the current slot, if any, then Refresh repaints
-                // everything, including the selected preset.
+                // A click calls Choose on the current slot, if any, and drops the change line, then
+                // Refresh repaints everything, including the selected preset.
                 PresetButtons[preset] = NewButton(titleRow, preset.ToString().ToUpperInvariant(),
-                    PresetWidth, delegate { Current?.Choose(choice); Refresh(); });
+                    PresetWidth, delegate { Current?.Choose(choice); _changedRule = null; Refresh(); });
                 EventTrigger presetTrigger = PresetButtons[preset].gameObject
                     .AddComponent<EventTrigger>();
                 // Hovering a preset shows ShowPreset; the lambda ignores the setup that ShowInfo
@@ -860,8 +862,9 @@ namespace RallaVel
                 Refresh();
             });
 
-            // Shows the formatted value, such as "$60" or "150%", clamped to the row's range.
-            RowUpdates.Add(setup => field.text = format(Mathf.Clamp(entry(setup).Value, min, max)));
+            // Shows the formatted value, such as "$60" or "150%", clamped to the row's range, and
+            // LOCKED before it as a choice row does.
+            RowUpdates.Add(setup => field.text = (locked && Started ? "LOCKED " : "") + format(Mathf.Clamp(entry(setup).Value, min, max)));
 
             // While typing, the field holds the plain number.
             field.onSelect.AddListener(_ =>

@@ -37,22 +37,26 @@ namespace RallaVel.Tests
         }
 
         [Fact]
-        public void EachModsGroupGoesToTheColumnWithFewerRowsHeadingsCounted()
+        public void EachModsGroupGoesToTheColumnWithFewerRowsHeadingsCountedAndALockedNumberReadsLocked()
         {
             // After the example mod's group, groups of 2, 1 and 1 rows: the last comes when both columns
-            // hold 12 rows with their headings, so it goes left, above CREW SIZE.
+            // hold 12 rows with their headings, so it goes left, above CREW SIZE. They lock once started.
             var added = new[] { "B MOD", "B MOD", "C MOD", "D MOD" }.Select((heading, i) => new RulesApi.ExtraRule
             {
                 Heading = heading, Label = $"Added {i}", Entry = slot => GameSetup.ForSlot(slot).Credits, Format = value => $"{value}",
+                LockedOnceStarted = true,
             }).ToList();
             RulesApi.ExtraRules.AddRange(added);
             try
             {
+                Game.Started(2, true);
                 string shown = Rebuilt("hostscreen", "file 2", "show");
+                Assert.Contains("Added 3  [-]  [LOCKED ", shown);
                 Assert.True(shown.IndexOf("D MOD") < shown.IndexOf("CREW SIZE") && shown.IndexOf("CREW SIZE") < shown.IndexOf("C MOD"));
             }
             finally
             {
+                Game.Started(2, false);
                 RulesApi.ExtraRules.RemoveAll(added.Contains);
                 Rebuilt();
             }

@@ -58,6 +58,9 @@ namespace RallaVel.Tests
             Assert.Equal(Difficulty.Custom, File2.Preset.Value);
             // The change line belongs to the rule changed.
             Assert.DoesNotContain("WAS", Game.Run("point Starting quota", "show", "leave"));
+            // A preset, or another file, leaves no change line behind.
+            Assert.DoesNotContain("WAS", Game.Run("click HARD", "point Starting credits", "show", "leave"));
+            Assert.DoesNotContain("WAS", Game.Run("step Starting credits +", "file 3", "point Starting credits", "show", "leave", "file 2"));
 
             // Crew size is not a preset's rule, and a value left as it was changes nothing.
             Game.Run("click HARD", "type Scaled for 6", "type Enemies 125", "type Enemies abc");
