@@ -1,11 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
-using Unity.Collections;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace RallaVel;

@@ -8,14 +8,6 @@ using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 
-namespace GameNetcodeStuff
-{
-    // The game's player classes live here; the plugin names the namespace and nothing in it.
-    internal static class Namespace
-    {
-    }
-}
-
 public class QuotaSettings
 {
     public int startingCredits;
