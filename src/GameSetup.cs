@@ -211,7 +211,7 @@ namespace RallaVel
             h.PatchAll(typeof(GameSetup));
 
             // The spawn rate patches go after PatchAll, aimed at the game's spawn methods one at a time.
-            var scaleSpawnRate = new HarmonyMethod(typeof(GameSetup), nameof(ScaleSpawnRate)) { priority = 0 };
+            var scaleSpawnRate = new HarmonyMethod(typeof(GameSetup), nameof(ScaleSpawnRate)) { priority = Priority.Last };
             var restoreSpawnRate = new HarmonyMethod(typeof(GameSetup), nameof(RestoreSpawnRate));
             foreach (string name in SpawnRateMethods)
             {
@@ -326,7 +326,7 @@ namespace RallaVel
         /// Multiplies the game's scrap amount and value by the day's factors while the scrap is
         /// spawned; the original values are put back afterward.
         /// </summary>
-        [HarmonyPrefix, HarmonyPriority(0), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel))]
+        [HarmonyPrefix, HarmonyPriority(Priority.Last), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel))]
         static void ApplyScrapRules(RoundManager __instance, out Vector2 __state)
         {
             __state = new Vector2(__instance.scrapAmountMultiplier, __instance.scrapValueMultiplier);
@@ -341,7 +341,7 @@ namespace RallaVel
             }
         }
 
-        [HarmonyPostfix, HarmonyPriority(800), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel))]
+        [HarmonyPostfix, HarmonyPriority(Priority.First), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel))]
         static void RestoreScrapRules(RoundManager __instance, Vector2 __state)
         {
             __instance.scrapAmountMultiplier = __state.x;
@@ -352,7 +352,7 @@ namespace RallaVel
         /// Multiplies the inside and outside enemy power limits on the host by the enemies rule,
         /// raising them no further than <see cref="MaxEnemyPower"/> unless they were already above it.
         /// </summary>
-        [HarmonyPostfix, HarmonyPriority(0), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.RefreshEnemiesList))]
+        [HarmonyPostfix, HarmonyPriority(Priority.Last), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.RefreshEnemiesList))]
         static void ApplyEnemyRules(RoundManager __instance)
         {
             if (!_hosting || !__instance.IsServer)
@@ -418,7 +418,7 @@ namespace RallaVel
             _spawnRateLevel = null;
         }
 
-        [HarmonyPrefix, HarmonyPriority(0), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SpawnMapObjects))]
+        [HarmonyPrefix, HarmonyPriority(Priority.Last), HarmonyPatch(typeof(RoundManager), nameof(RoundManager.SpawnMapObjects))]
         static void ScaleTraps(RoundManager __instance)
         {
             TrapCurves.Clear();

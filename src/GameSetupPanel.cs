@@ -30,8 +30,7 @@ namespace RallaVel
         // Two columns of rules, the explanation beside them.
         private const float WindowWidth = 880f;
         /// <summary>
-        /// Used only to work out the explanation column's width; the columns row is built with a
-        /// literal spacing of 18, so the two must stay equal.
+        /// The spacing of the columns row, also used to work out the explanation column's width.
         /// </summary>
         private const float ColumnGap = 18f;
         /// <summary>
@@ -372,8 +371,7 @@ namespace RallaVel
                 });
             }
 
-            // The spacing here must match ColumnGap for the right column's width to add up.
-            Transform columns = NewRow(page.transform, 18f);
+            Transform columns = NewRow(page.transform, ColumnGap);
             // The columns differ in height, so they are aligned to the top.
             columns.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.UpperLeft;
 
@@ -391,7 +389,7 @@ namespace RallaVel
             AddRule(quota, "Starting credits",
                 "The credits in the terminal when a new save starts, and again after a " +
                 "firing. The game gives 60.",
-                setup => setup.Credits, 20, 0, 1000000,
+                setup => setup.Credits, 20, 0, GameSetup.MaxMoney,
                 v => $"${v}",
                 details: NewSaveOnly,
                 meaning: v => v == 0 ? "Nothing to spend before the first sale."
@@ -400,15 +398,15 @@ namespace RallaVel
             // reads "half the game's own first quota".
             AddRule(quota, "Starting quota",
                 "The first quota a new save has to sell, by its first deadline. The game asks $130.",
-                setup => setup.Quota, 20, 20, 1000000,
+                setup => setup.Quota, 20, 20, GameSetup.MaxMoney,
                 v => $"${v}",
                 details: NewSaveOnly,
-                meaning: v => Times(v, 130) + " the game's own first quota.");
+                meaning: v => Times(v, GameSetup.NormalQuota) + " the game's own first quota.");
             // normal: 100 makes the meter appear with its mark at 100%; 150 reads "1.5x the
             // game's own climb".
             AddRule(quota, "Quota growth",
                 "How much the quota climbs after each deadline you make. 100% is the game's own climb; 0% keeps every quota the same.",
-                setup => setup.GrowthPercent, 5, 0, 1000, Percent,
+                setup => setup.GrowthPercent, 5, 0, GameSetup.MaxGrowth, Percent,
                 details: FromNextQuota,
                 meaning: v => v == 0 ? "Every quota asks the same as the first."
                                      : "Each deadline raises it by " + Times(v, 100) + " the game's own climb.",
@@ -417,7 +415,7 @@ namespace RallaVel
             // meter.
             AddRule(quota, "Days per quota",
                 "Moon days before each deadline. The Company day comes after them. The game gives 3.",
-                setup => setup.DaysPerQuota, 1, 1, 30, v => v.ToString(),
+                setup => setup.DaysPerQuota, 1, 1, GameSetup.MaxDays, v => v.ToString(),
                 details: FromNextQuota,
                 meaning: v => v == 1 ? "One landing, then you sell."
                             : $"{v} landings to make the quota, then you sell.");
@@ -426,7 +424,7 @@ namespace RallaVel
             AddRule(quota, "Day length",
                 "How long each day lasts in real time, from landing to midnight. The ship " +
                 "still leaves at the same clock time.",
-                setup => setup.DayLengthPercent, 10, -75, 400, DayLengthText,
+                setup => setup.DayLengthPercent, 10, GameSetup.MinDayLength, GameSetup.MaxDayLength, DayLengthText,
                 details: DayLengthDetails,
                 meaning: v => v == 0 ? "The game's own day."
                                      : v > 0 ? $"{Minutes(v)} minutes a day: more time to loot."
@@ -439,7 +437,7 @@ namespace RallaVel
                 "Players this save is balanced for, on top of the difficulty. Under 4: scrap is " +
                 "worth more, and there are fewer enemies and traps. Over 4: more scrap, and more " +
                 "enemies and traps.",
-                setup => setup.ScaledFor, 1, 1, 10, Players, makesCustom: false,
+                setup => setup.ScaledFor, 1, GameSetup.MinCrew, GameSetup.MaxCrew, Players, makesCustom: false,
                 details: setup => CrewText(setup.Crew));
 
             NewText(moon, "ON THE MOON", HeadingSize, Orange);
@@ -447,7 +445,7 @@ namespace RallaVel
             // pieces; Effective adds the crew-scaled result.
             AddRule(moon, "Scrap amount",
                 "How many pieces of scrap a moon spawns, on top of weather bonuses.",
-                setup => setup.ScrapAmountPercent, 10, 10, 2000, Percent,
+                setup => setup.ScrapAmountPercent, 10, 10, GameSetup.MaxScrapAmount, Percent,
                 details: Effective(Rule.ScrapAmount, setup => setup.ScrapAmountPercent),
                 meaning: v => $"{Times(v, 100)} the scrap: a moon with 15 pieces has about " +
                              $"{Mathf.RoundToInt(15f * v / 100f)}. At most 2000%, as thousands " +
@@ -456,7 +454,7 @@ namespace RallaVel
             // At 250 a $50 piece reads as about $125.
             AddRule(moon, "Scrap value",
                 "What each piece of scrap sells for, on top of weather bonuses.",
-                setup => setup.ScrapValuePercent, 10, 10, 10000, Percent,
+                setup => setup.ScrapValuePercent, 10, 10, GameSetup.MaxPercent, Percent,
                 details: Effective(Rule.ScrapValue, setup => setup.ScrapValuePercent),
                 meaning: v => $"A $50 piece sells for about ${Mathf.RoundToInt(50f * v / 100f)}.",
                 normal: 100);
@@ -464,32 +462,32 @@ namespace RallaVel
             // own wording.
             AddRule(moon, "Enemies",
                 "How many enemies a moon can hold at once, inside and outside.",
-                setup => setup.EnemyPercent, 25, 0, 10000, Percent,
+                setup => setup.EnemyPercent, 25, 0, GameSetup.MaxPercent, Percent,
                 details: Effective(Rule.Enemies, setup => setup.EnemyPercent),
                 meaning: v => v == 0 ? "No enemies at all."
                                      : $"{Times(v, 100)} the game's enemies at once, up to 400 enemy power a side (most moons hold under 20).",
                 normal: 100);
             AddRule(moon, "Enemy spawn rate",
                 "How many come out each hour, so attacks start sooner. Enemies still caps how many a moon holds.",
-                setup => setup.SpawnRatePercent, 25, 0, 10000, Percent,
+                setup => setup.SpawnRatePercent, 25, 0, GameSetup.MaxPercent, Percent,
                 details: Effective(Rule.SpawnRate, setup => setup.SpawnRatePercent),
                 meaning: v => v == 0 ? "Nothing comes out after landing." : Times(v, 100) + " the game's spawns each hour.",
                 normal: 100);
             AddRule(moon, "Mines",
                 "How many landmines each interior gets.",
-                setup => setup.MinesPercent, 25, 0, 10000, Percent,
+                setup => setup.MinesPercent, 25, 0, GameSetup.MaxPercent, Percent,
                 details: Effective(Rule.Mines, setup => setup.MinesPercent),
                 meaning: v => Traps(v, "mines"),
                 normal: 100);
             AddRule(moon, "Turrets",
                 "How many turrets each interior gets.",
-                setup => setup.TurretsPercent, 25, 0, 10000, Percent,
+                setup => setup.TurretsPercent, 25, 0, GameSetup.MaxPercent, Percent,
                 details: Effective(Rule.Turrets, setup => setup.TurretsPercent),
                 meaning: v => Traps(v, "turrets"),
                 normal: 100);
             AddRule(moon, "Other traps",
                 "Spike traps, and traps from other mods that the game counts as hazards.",
-                setup => setup.TrapsPercent, 25, 0, 10000, Percent,
+                setup => setup.TrapsPercent, 25, 0, GameSetup.MaxPercent, Percent,
                 details: Effective(Rule.Traps, setup => setup.TrapsPercent),
                 meaning: v => Traps(v, "other traps"),
                 normal: 100);
@@ -667,7 +665,7 @@ namespace RallaVel
         /// </summary>
         private static string CrewText(int crew)
         {
-            if (crew == 4)
+            if (crew == GameSetup.BaseCrew)
             {
                 return $"Scaled for {crew}: the game's own balance, so nothing changes.";
             }
@@ -775,7 +773,7 @@ namespace RallaVel
         /// 100 → 23.3.
         /// </summary>
         private static string Minutes(int percent) =>
-            (700 * (100 + percent) / 100f / 60f)
+            (GameSetup.NormalDaySeconds * (100 + percent) / 100f / 60f)
                 .ToString("0.#", CultureInfo.InvariantCulture);
 
         /// <summary>

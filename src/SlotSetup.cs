@@ -9,10 +9,10 @@ namespace RallaVel;
 /// </summary>
 sealed class PresetValues
 {
-    internal int Credits = 60;
-    internal int Quota = 130;
+    internal int Credits = GameSetup.NormalCredits;
+    internal int Quota = GameSetup.NormalQuota;
     internal int Growth = 100;
-    internal int Days = 3;
+    internal int Days = GameSetup.NormalDays;
     internal int DayLength = 0;
     internal int ScrapAmount = 100;
     internal int ScrapValue = 100;
