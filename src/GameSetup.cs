@@ -475,7 +475,7 @@ namespace RallaVel
 
             var spawnedNow = SpawnedByName();
             var report = new List<string>();
-            var random = new System.Random((int)(StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0) + 0x24F);
+            var random = new System.Random((StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0) + 0x24F);
             foreach (var item in TrapCurves)
             {
                 IndoorMapHazard spawn = item.Key;
@@ -485,8 +485,7 @@ namespace RallaVel
                 int spawned = placed - existing;
 
                 int spreadTo = 0;
-                float factor = 1f;
-                TrapFactors.TryGetValue(spawn, out factor);
+                TrapFactors.TryGetValue(spawn, out float factor);
                 int wanted = Mathf.Min(MaxTrapsEach, Mathf.RoundToInt(Average(item.Value) * factor));
                 if (factor > SpreadAbove && spawned < wanted)
                 {
@@ -534,7 +533,7 @@ namespace RallaVel
             }
 
             var taken = new List<Vector3>();
-            foreach (var existing in UnityEngine.Object.FindObjectsOfType<Unity.Netcode.NetworkObject>())
+            foreach (var existing in UnityEngine.Object.FindObjectsOfType<NetworkObject>())
             {
                 if (existing.name == prefab.name + "(Clone)")
                 {
@@ -605,7 +604,7 @@ namespace RallaVel
                     }
                 }
 
-                var networked = spawned.GetComponent<Unity.Netcode.NetworkObject>();
+                var networked = spawned.GetComponent<NetworkObject>();
                 if (networked == null)
                 {
                     UnityEngine.Object.Destroy(spawned);
@@ -636,7 +635,7 @@ namespace RallaVel
         private static Dictionary<string, int> SpawnedByName()
         {
             var counts = new Dictionary<string, int>();
-            foreach (var existing in UnityEngine.Object.FindObjectsOfType<Unity.Netcode.NetworkObject>())
+            foreach (var existing in UnityEngine.Object.FindObjectsOfType<NetworkObject>())
             {
                 counts.TryGetValue(existing.name, out int n);
                 counts[existing.name] = n + 1;
@@ -705,9 +704,8 @@ namespace RallaVel
             }
 
             _nextSend = Time.unscaledTime + SendInterval;
-            float speed = __instance.globalTimeSpeedMultiplier;
             using FastBufferWriter writer = new(4, Allocator.Temp);
-            writer.WriteValueSafe(speed);
+            writer.WriteValueSafe(__instance.globalTimeSpeedMultiplier);
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessageToAll(DaySpeedMessage, writer, NetworkDelivery.Reliable);
         }
 

@@ -738,10 +738,8 @@ namespace RallaVel
 
         private static void AddExtraRule(Transform column, RulesApi.ExtraRule rule)
         {
-            // Maps the slot (setup.Slot) to the rule's own config entry.
-            Func<int, ConfigEntry<int>> entry = rule.Entry;
             // Lists the options when the rule has them; otherwise there are no details.
-            Func<SlotSetup, string> details = rule.Options == null ? (Func<SlotSetup, string>)null
+            Func<SlotSetup, string> details = rule.Options == null ? null
                 : _ => "Options: " + string.Join(", ", rule.Options) + ".";
             // A rule locked once started shows LockedText on a started save, and otherwise its
             // options text or nothing.
@@ -754,7 +752,7 @@ namespace RallaVel
             // The positional false is makesCustom, so extra rules leave the preset alone. No
             // meaning or normal is passed, so these rows have no meaning line and no meter.
             AddRule(column, rule.Label, rule.Description,
-                setup => entry(setup.Slot), rule.Step, rule.Min, rule.Max, rule.Format,
+                setup => rule.Entry(setup.Slot), rule.Step, rule.Min, rule.Max, rule.Format,
                 false, details, rule.Options, rule.LockedOnceStarted);
         }
 
@@ -829,13 +827,13 @@ namespace RallaVel
                 {
                     // The new value goes through Put, which still clamps it and refuses it on a
                     // locked started save; Refresh then repaints everything.
-                    if (Current != null) { Put(label, setup => entry(setup), next(entry(Current).Value, -1)); }
+                    if (Current != null) { Put(label, entry, next(entry(Current).Value, -1)); }
                     Refresh();
                 });
                 TextMeshProUGUI shown = NewValueBox(line);
                 NewButton(line, ">", StepperWidth, delegate
                 {
-                    if (Current != null) { Put(label, setup => entry(setup), next(entry(Current).Value, 1)); }
+                    if (Current != null) { Put(label, entry, next(entry(Current).Value, 1)); }
                     Refresh();
                 });
                 // The value is clamped only for display. A locked rule on a started save is
@@ -850,13 +848,13 @@ namespace RallaVel
             {
                 // Uses Speed(value − 1) so stepping down from exactly a threshold takes the
                 // smaller step. With step 20: 500 + 80 → 580, 580 − 80 → 500, and 500 − 20 → 480.
-                if (Current != null) { Put(label, setup => entry(setup), entry(Current).Value - Speed(entry(Current).Value - 1)); }
+                if (Current != null) { Put(label, entry, entry(Current).Value - Speed(entry(Current).Value - 1)); }
                 Refresh();
             });
             TMP_InputField field = NewNumberField(line);
             NewButton(line, "+", StepperWidth, delegate
             {
-                if (Current != null) { Put(label, setup => entry(setup), entry(Current).Value + Speed(entry(Current).Value)); }
+                if (Current != null) { Put(label, entry, entry(Current).Value + Speed(entry(Current).Value)); }
                 Refresh();
             });
 
@@ -881,12 +879,12 @@ namespace RallaVel
                 if (number.Success && int.TryParse(number.Value, NumberStyles.AllowLeadingSign,
                         CultureInfo.InvariantCulture, out int value))
                 {
-                    Put(label, setup => entry(setup), value);
+                    Put(label, entry, value);
                 }
                 else if (number.Success)
                 {
                     // Typed something too big to read as a number: the nearest end of the range.
-                    Put(label, setup => entry(setup), number.Value.StartsWith("-") ? min : max);
+                    Put(label, entry, number.Value.StartsWith("-") ? min : max);
                 }
                 // Runs even when nothing was read, so the field goes back to the stored value in
                 // its formatted form.
