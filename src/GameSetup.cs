@@ -201,14 +201,14 @@ namespace RallaVel
             return factor;
         }
 
-        internal static void Apply(Harmony h, ConfigFile config)
+        internal static void Apply(Harmony harmony, ConfigFile config)
         {
             CarryOverFromBaconFixer(config);
             for (int slot = 0; slot < Slots.Length; slot++)
             {
                 Slots[slot] = new SlotSetup(config, slot);
             }
-            h.PatchAll(typeof(GameSetup));
+            harmony.PatchAll(typeof(GameSetup));
 
             // The spawn rate patches go after PatchAll, aimed at the game's spawn methods one at a time.
             var scaleSpawnRate = new HarmonyMethod(typeof(GameSetup), nameof(ScaleSpawnRate)) { priority = Priority.Last };
@@ -218,7 +218,7 @@ namespace RallaVel
                 MethodInfo original = AccessTools.Method(typeof(RoundManager), name);
                 if (original != null)
                 {
-                    h.Patch(original, prefix: scaleSpawnRate, finalizer: restoreSpawnRate);
+                    harmony.Patch(original, prefix: scaleSpawnRate, finalizer: restoreSpawnRate);
                 }
                 else
                 {
@@ -226,7 +226,7 @@ namespace RallaVel
                 }
             }
 
-            SpawnPace.Apply(h);
+            SpawnPace.Apply(harmony);
         }
 
         // Takes over the settings file of the earlier mod when this one has none of its own yet.

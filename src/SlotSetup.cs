@@ -83,31 +83,31 @@ sealed class SlotSetup
             "Easy, Normal, Hard, Brutal or Custom. Normal leaves the game's values alone.");
 
         // Fresh entries start from the chosen difficulty's values.
-        var w = PresetValues.For(Preset.Value);
-        Credits = file.Bind(scope, "Starting credits", w.Credits, "Credits on a new save.");
-        Quota = file.Bind(scope, "Starting quota", w.Quota, "First quota on a new save.");
-        GrowthPercent = file.Bind(scope, "Quota growth percent", w.Growth,
+        var values = PresetValues.For(Preset.Value);
+        Credits = file.Bind(scope, "Starting credits", values.Credits, "Credits on a new save.");
+        Quota = file.Bind(scope, "Starting quota", values.Quota, "First quota on a new save.");
+        GrowthPercent = file.Bind(scope, "Quota growth percent", values.Growth,
             "How fast the quota grows. 100 is the game's speed.");
-        DaysPerQuota = file.Bind(scope, "Days per quota", w.Days,
+        DaysPerQuota = file.Bind(scope, "Days per quota", values.Days,
             "Days the crew gets to reach each quota.");
-        DayLengthPercent = file.Bind(scope, "Day length percent", w.DayLength,
+        DayLengthPercent = file.Bind(scope, "Day length percent", values.DayLength,
             "How much longer or shorter each day is. 0 is the game's length, 20 is 20% longer, -20 is "
             + "20% shorter. On a longer day the monsters inside keep the game's own pace and the ones "
             + "outside come only a little later.");
-        ScrapAmountPercent = file.Bind(scope, "Scrap amount percent", w.ScrapAmount,
+        ScrapAmountPercent = file.Bind(scope, "Scrap amount percent", values.ScrapAmount,
             "How much scrap spawns, on top of weather bonuses. 100 is normal.");
-        ScrapValuePercent = file.Bind(scope, "Scrap value percent", w.ScrapValue,
+        ScrapValuePercent = file.Bind(scope, "Scrap value percent", values.ScrapValue,
             "What scrap sells for, on top of weather bonuses. 100 is normal.");
-        EnemyPercent = file.Bind(scope, "Enemies percent", w.Enemies,
+        EnemyPercent = file.Bind(scope, "Enemies percent", values.Enemies,
             "How many enemies a moon can hold at once. 100 is normal.");
-        SpawnRatePercent = file.Bind(scope, "Enemy spawn rate percent", w.SpawnRate,
+        SpawnRatePercent = file.Bind(scope, "Enemy spawn rate percent", values.SpawnRate,
             "How many enemies come out each hour, so attacks start sooner. Enemies percent still caps how "
             + "many a moon holds. 100 is normal.");
-        MinesPercent = file.Bind(scope, "Mines percent", w.Mines,
+        MinesPercent = file.Bind(scope, "Mines percent", values.Mines,
             "How many mines an interior gets. 0 is none, 100 is normal.");
-        TurretsPercent = file.Bind(scope, "Turrets percent", w.Turrets,
+        TurretsPercent = file.Bind(scope, "Turrets percent", values.Turrets,
             "How many turrets an interior gets. 0 is none, 100 is normal.");
-        TrapsPercent = file.Bind(scope, "Other traps percent", w.Traps,
+        TrapsPercent = file.Bind(scope, "Other traps percent", values.Traps,
             "How many spike traps an interior gets, and traps from mods that the game counts as hazards. "
             + "0 is none, 100 is normal.");
         ScaledFor = file.Bind(scope, "Scaled for players", GameSetup.BaseCrew,
@@ -126,18 +126,18 @@ sealed class SlotSetup
 
         // Custom has returned before this point, so its numbers survive a switch to Custom. Every
         // other choice overwrites all twelve values.
-        var w = PresetValues.For(preset);
-        Credits.Value = w.Credits;
-        Quota.Value = w.Quota;
-        GrowthPercent.Value = w.Growth;
-        DaysPerQuota.Value = w.Days;
-        DayLengthPercent.Value = w.DayLength;
-        ScrapAmountPercent.Value = w.ScrapAmount;
-        ScrapValuePercent.Value = w.ScrapValue;
-        EnemyPercent.Value = w.Enemies;
-        SpawnRatePercent.Value = w.SpawnRate;
-        MinesPercent.Value = w.Mines;
-        TurretsPercent.Value = w.Turrets;
-        TrapsPercent.Value = w.Traps;
+        var values = PresetValues.For(preset);
+        Credits.Value = values.Credits;
+        Quota.Value = values.Quota;
+        GrowthPercent.Value = values.Growth;
+        DaysPerQuota.Value = values.Days;
+        DayLengthPercent.Value = values.DayLength;
+        ScrapAmountPercent.Value = values.ScrapAmount;
+        ScrapValuePercent.Value = values.ScrapValue;
+        EnemyPercent.Value = values.Enemies;
+        SpawnRatePercent.Value = values.SpawnRate;
+        MinesPercent.Value = values.Mines;
+        TurretsPercent.Value = values.Turrets;
+        TrapsPercent.Value = values.Traps;
     }
 }

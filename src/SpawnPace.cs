@@ -16,9 +16,9 @@ namespace RallaVel
         // The part of an hour that the last round's whole hours could not hold, carried to the next.
         private static float _carry;
 
-        internal static void Apply(Harmony h)
+        internal static void Apply(Harmony harmony)
         {
-            h.PatchAll(typeof(SpawnPace));
+            harmony.PatchAll(typeof(SpawnPace));
         }
 
         [HarmonyPrefix, HarmonyPatch(typeof(RoundManager), nameof(RoundManager.AdvanceHourAndSpawnNewBatchOfEnemies))]
