@@ -836,10 +836,7 @@ namespace RallaVel
                     if (Current != null) { Put(label, entry, next(entry(Current).Value, 1)); }
                     Refresh();
                 });
-                // The value is clamped only for display. A locked rule on a started save is
-                // prefixed "LOCKED".
-                RowUpdates.Add(setup => shown.text =
-                    (locked && Started ? "LOCKED " : "") + format(Mathf.Clamp(entry(setup).Value, min, max)));
+                RowUpdates.Add(setup => shown.text = Shown(setup));
                 // Choice rows end here, without a number field or typing handlers.
                 return;
             }
@@ -858,9 +855,8 @@ namespace RallaVel
                 Refresh();
             });
 
-            // Shows the formatted value, such as "$60" or "150%", clamped to the row's range, and
-            // LOCKED before it as a choice row does.
-            RowUpdates.Add(setup => field.text = (locked && Started ? "LOCKED " : "") + format(Mathf.Clamp(entry(setup).Value, min, max)));
+            // Shows the formatted value, such as "$60" or "150%".
+            RowUpdates.Add(setup => field.text = Shown(setup));
 
             // While typing, the field holds the plain number.
             field.onSelect.AddListener(_ =>
@@ -910,6 +906,11 @@ namespace RallaVel
                 // takes the log of zero.
                 ShowMeter(normal > 0 ? value : -1, Math.Max(1, min), max, normal);
             }
+
+            // The value is clamped only for display. A locked rule on a started save is prefixed
+            // "LOCKED".
+            string Shown(SlotSetup setup) =>
+                (locked && Started ? "LOCKED " : "") + format(Mathf.Clamp(entry(setup).Value, min, max));
 
             // Larger values take bigger steps: four at a time from 500 (or twenty steps),
             // twenty at a time from ten times that.
